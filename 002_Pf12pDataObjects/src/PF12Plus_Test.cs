@@ -209,10 +209,11 @@ namespace Pf12pDataObjects {
         /// </summary>
         public string localeName {
             get {
-                // Names are matched on language and test only, so an empty probe in AktLanguage
-                // locates the existing entry for that language.
+                // Names are matched on language and test number only, so an empty probe in
+                // AktLanguage locates the existing entry for that language; the probe belongs to a
+                // stand-in test with the same number, so it does not add itself to Names.
                 PF12Plus_testName nameToFind = new PF12Plus_testName(-1,
-                    this, "", AktLanguage);
+                    new PF12Plus_Test() { Number = Number }, "", AktLanguage);
                 int indxOfFound = m_Names.IndexOf(nameToFind);
                 if(indxOfFound > -1) {
                     return m_Names[indxOfFound].Name;
@@ -221,11 +222,11 @@ namespace Pf12pDataObjects {
             }
             set {
                 PF12Plus_testName nameToFind = new PF12Plus_testName(-1,
-                    this, "", AktLanguage);
+                    new PF12Plus_Test() { Number = Number }, "", AktLanguage);
                 int indxOfFound = m_Names.IndexOf(nameToFind);
                 if(indxOfFound == -1) {
-                    // fehlt noch
-                    m_Names.Add(new PF12Plus_testName(-1, this, value, AktLanguage));
+                    // fehlt noch: the new name adds itself to Names
+                    new PF12Plus_testName(-1, this, value, AktLanguage);
                 } else {
                     m_Names[indxOfFound].Name = value;
                 }
@@ -247,7 +248,7 @@ namespace Pf12pDataObjects {
         public override string ToString() {
             if(m_Names.Count > 0) {
                 PF12Plus_testName nameToFind = new PF12Plus_testName(-1,
-                    this, "", AktLanguage);
+                    new PF12Plus_Test() { Number = Number }, "", AktLanguage);
                 int indxOfFound = m_Names.IndexOf(nameToFind);
                 if(indxOfFound > -1) {
                     return m_Names[indxOfFound].ToString();
