@@ -351,6 +351,7 @@ namespace DataTier
                         }
                         conn.Close();
                     }
+                }
                     // Auditoren laden -------------------------------------------------------------------------------
                     using (SqlConnection conn = new SqlConnection(m_strConnection))
                     {
@@ -383,7 +384,32 @@ namespace DataTier
                         }
                         cmd.Connection.Close();
                     }
-                }
+
+                    // Festtexte laden -------------------------------------------------------------------------------
+                    using (SqlConnection conn = new SqlConnection(m_strConnection))
+                    {
+                        SqlCommand cmd = conn.CreateCommand();
+                        cmd.CommandText = "Select * from [db_owner].[PF12Plus_FixedTexts] order by localeNo, TextNo";
+                        conn.Open();
+                        SqlDataReader reader = cmd.ExecuteReader();
+                        while (reader.Read())
+                        {
+                            // Like the test names: texts in a locale that is not in the language
+                            // table are skipped.
+                            PF12Plus_Language comp = new PF12Plus_Language();
+                            comp.LocaleNo = reader.GetInt32(reader.GetOrdinal("localeNo"));
+                            if (m_Languages.Contains(comp))
+                            {
+                                PF12Plus_FixedText txt = new PF12Plus_FixedText();
+                                txt.Indx = reader.GetInt32(reader.GetOrdinal("indx"));
+                                txt.TextNo = reader.GetInt32(reader.GetOrdinal("TextNo"));
+                                txt.Language = m_Languages[m_Languages.IndexOf(comp)];
+                                txt.Text = reader["Text"].ToString();
+                                m_Fixed.Add(txt);
+                            }
+                        }
+                        conn.Close();
+                    }
             }
             catch (Exception e)
             {
