@@ -73,7 +73,7 @@ namespace PFTestComandProzessor
             File.WriteAllText(m_COMLogPath, string.Empty);
           }
         else
-          File.Create(m_COMLogPath);
+          File.Create(m_COMLogPath).Close();
         }
       }
 
@@ -157,9 +157,19 @@ namespace PFTestComandProzessor
       SendNextCommand();
       }
 
+    /// <summary>
+    /// Appends one line to the COM log when COMDebugger is on.
+    /// </summary>
+    private void LogCom(PFComDirection direction, string text)
+      {
+      if (m_COMLogPath != string.Empty)
+        File.AppendAllText(m_COMLogPath, direction + ": " + text + Environment.NewLine);
+      }
+
     private void AnalyseData(string InText)
       {
       m_aktDevice.MessageRec = InText;
+      LogCom(PFComDirection.Received, InText);
 
       // Split always returns at least one element, so antwort[0] exists even for an empty reply.
       string[] antwort = InText.Split(';').ToArray();
@@ -227,6 +237,7 @@ namespace PFTestComandProzessor
             }
           // Send Data
           m_comPort.Write("\x0002" + m_LastCommand + "\x0003");
+          LogCom(PFComDirection.Send, m_LastCommand);
           m_aktDevice.MessageSend = m_LastCommand;
           m_aktDevice.MessageRec = "";
           }
