@@ -90,3 +90,31 @@ sealed class Database : StandIn
         File.Delete(m_file);
     }
 }
+
+/// <summary>
+/// The device stand-in, linked at the given port name, recording the frames it receives.
+/// </summary>
+sealed class Device : StandIn
+{
+    readonly string m_link, m_record;
+
+    Device(string link, string record, string options) : base("pf12_device.py", "--link " + link + " --record " + record + " " + options)
+    {
+        m_link = link;
+        m_record = record;
+    }
+
+    public Device(string link, string options = "") : this(link, Path.GetTempFileName(), options) { }
+
+    public string[] Frames
+    {
+        get { return File.ReadAllLines(m_record); }
+    }
+
+    public override void Dispose()
+    {
+        base.Dispose();
+        File.Delete(m_link);
+        File.Delete(m_record);
+    }
+}
