@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using DataTier;
 using Pf12pDataObjects;
 using Xunit;
@@ -216,5 +217,32 @@ public class DataTierTests : IDisposable
         Assert.Equal(new[] { ";0;1;2;3;4", "0;;;;;;", "1;;Nullabgleich;Messen;;Ergebnis;", "2;;Zero;Measure;;Result;", "3;;;;;;" },
             File.ReadAllLines(path));
         File.Delete(path);
+    }
+}
+
+public class UnreachableDatabaseTests
+{
+    [Fact]
+    public void GivesAWarningBoxAndEmptyCollections()
+    {
+        string caption = null;
+        using (var timer = new Timer { Interval = 100 })
+        {
+            // Runs in the warning box's modal loop, and closes the box.
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    caption = box.Text;
+                    box.Close();
+                }
+            };
+            timer.Start();
+            var tier = new CDataTier("Data Source=127.0.0.1,1;Initial Catalog=MN_I_PF_Testmanagement;User ID=pf;Password=pf;Connect Timeout=3");
+            Assert.Equal("CDataTier::initBasisData", caption);
+            Assert.Empty(tier.Languages);
+            Assert.Empty(tier.Teste);
+            Assert.Empty(tier.Einheiten);
+        }
     }
 }
