@@ -236,8 +236,9 @@ namespace PFTestComandProzessor
             m_StartTime = DateTime.Now;
             }
           // Send Data
-          m_comPort.Write("\x0002" + m_LastCommand + "\x0003");
+          // Logged before the write: the reply may be handled on the port's event thread at once.
           LogCom(PFComDirection.Send, m_LastCommand);
+          m_comPort.Write("\x0002" + m_LastCommand + "\x0003");
           m_aktDevice.MessageSend = m_LastCommand;
           m_aktDevice.MessageRec = "";
           }
