@@ -363,16 +363,17 @@ class Session(socketserver.BaseRequestHandler):
             return bytes(error(str(e)) + done(DONE, DONE_ERROR))
         if not out:
             return done(DONE, 0)
-        out[-13:] = done(DONE, struct.unpack('<H', out[-12:-10])[0] & ~DONE_MORE,
-                         struct.unpack('<Q', out[-8:])[0])
+        out[-12] &= ~DONE_MORE  # the last DONE's status
         return bytes(out)
 
     def rpc(self, payload):
         reader = Reader(payload)
         reader.skip_all_headers()
         length = reader.unpack('<H')
-        name = 'sp_executesql' if length == 0xFFFF and reader.unpack('<H') == 10 else \
-            None if length == 0xFFFF else reader.take(2 * length).decode('utf-16-le')
+        if length == 0xFFFF:
+            name = {10: 'sp_executesql'}.get(reader.unpack('<H'))
+        else:
+            name = reader.take(2 * length).decode('utf-16-le')
         reader.take(2)
         try:
             parameters = []
