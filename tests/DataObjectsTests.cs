@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -100,6 +101,7 @@ public class DataObjectsTests
             Assert.Equal("012-1 : 0.05 - 6.50 mg/l  Cl2 ", m.Name);
             m.Stellen = 0;
             Assert.Equal("012-1 : 0 - 7 mg/l  Cl2 ", m.Name);
+            Assert.Equal("031-2 : 0 - 11  NO3-N", new PF12Plus_Methode { Testnummer = 31, Methode = 2, Zitierform = "NO3-N", minVal = 0.2, maxVal = 11.3 }.Name);
 
             var clone = (PF12Plus_Methode)m.Clone();
             Assert.Equal(-17, clone.indx);
@@ -123,6 +125,7 @@ public class DataObjectsTests
         Assert.Equal("012 : Chlorine", test.Name);
         Assert.Equal("012 : Chlorine", test.ToString());
         Assert.Equal("TestNo: 13", new PF12Plus_Test { Number = 13 }.ToString());
+        Assert.Single(new HashSet<PF12Plus_Language> { de, Lang(1, "German") });
     }
 
     [Fact]

@@ -338,7 +338,7 @@ namespace Pf12pDataObjects
                                             }
 
                                         case "MB":
-                                            if (list != null)
+                                            if (device != null)
                                             {
                                                 // Field 1 of this record holds the serial number.
                                                 device.DevSn = int.Parse(pars[1]);
@@ -365,8 +365,10 @@ namespace Pf12pDataObjects
                         catch
                         {
                             // Any failure, such as a busy port or a malformed reply, closes the
-                            // port and moves on to the next baud rate.
+                            // port, drops the device read so far and moves on to the next baud
+                            // rate.
                             port.Close();
+                            device = null;
                         }
                     }
                 }

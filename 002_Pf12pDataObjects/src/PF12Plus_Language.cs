@@ -83,6 +83,14 @@ namespace Pf12pDataObjects
             return this.LocaleNo.Equals(other.LocaleNo); 
         }
 
+        /// <summary>
+        /// Follows Equals, so equal languages share a hash code in hash sets and dictionaries.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return LocaleNo.GetHashCode();
+        }
+
 		#endregion
 
 

@@ -394,15 +394,15 @@ namespace Pf12pDataObjects
                         F += "0";
                 }
 
-                // Throws when minVal or maxVal is null or when Unit is null; the Testnummer is
-                // zero-padded to three digits, so 5 shows as "005".
+                // Throws when minVal or maxVal is null; a null Unit shows no unit. The Testnummer
+                // is zero-padded to three digits, so 5 shows as "005".
                 return "" +
                     m_Testnummer.ToString("000") + "-" +
                     m_Methode.ToString() + " : " +
                     m_minVal.Value.ToString(F) +
                     " - " +
                     m_maxVal.Value.ToString(F) + " " +
-                    Unit.Unit + " " +
+                    Unit?.Unit + " " +
                     m_Zitierform;
             } }
 
@@ -502,47 +502,53 @@ namespace Pf12pDataObjects
             System.Globalization.CultureInfo tmpCI = System.Threading.Thread.CurrentThread.CurrentCulture;
             // The culture is switched so every double below is written with a '.' decimal
             // separator whatever the user's locale; the previous culture is restored at the end,
-            // but an exception thrown in between leaves en-US set on this thread.
+            // also when an exception is thrown in between.
             System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US");
-            StringBuilder cmdStringBuilder = new StringBuilder();
-            cmdStringBuilder.Append("WTDTA;");
-            // Testnummer and Methode are concatenated without a separator, matching MethodNumber;
-            // for example 12 and 3 give "123".
-            cmdStringBuilder.Append(Testnummer.ToString() + Methode.ToString() + ";");
-            cmdStringBuilder.Append(Revision.ToString() + ";");
-            // Nullable ints such as ZitierformLocale, Reaktionszeit, OffsetIndx, Filter, UnitIndx
-            // and Stellen print as an empty field when null, which keeps the field count intact.
-            cmdStringBuilder.Append(ZitierformLocale.ToString() + ";");
-            // Zitierform is trimmed before sending; a null Zitierform throws here.
-            string zitierformTrim = Zitierform.Trim();
-            cmdStringBuilder.Append(zitierformTrim + ";");
-            cmdStringBuilder.Append(boolToPFText(NeedZero) + ";");
-            cmdStringBuilder.Append(Reaktionszeit.ToString() + ";");
-            cmdStringBuilder.Append(OffsetIndx.ToString() + ";");
-            cmdStringBuilder.Append(boolToPFText(noOneTimeZero) + ";");
-            cmdStringBuilder.Append(Filter.ToString() + ";");
-            // The coefficient and range values are read with .Value, so a null in minVal, maxVal,
-            // E0, X4..X0 or Xln throws InvalidOperationException here instead of producing an
-            // empty field.
-            cmdStringBuilder.Append(minVal.Value.ToString() + ";");
-            cmdStringBuilder.Append(maxVal.Value.ToString() + ";");
-            cmdStringBuilder.Append(E0.Value.ToString() + ";");
-            cmdStringBuilder.Append(X4.Value.ToString() + ";");
-            cmdStringBuilder.Append(X3.Value.ToString() + ";");
-            cmdStringBuilder.Append(X2.Value.ToString() + ";");
-            cmdStringBuilder.Append(X1.Value.ToString() + ";");
-            cmdStringBuilder.Append(X0.Value.ToString() + ";");
-            cmdStringBuilder.Append(Xln.Value.ToString() + ";");
-            cmdStringBuilder.Append(UnitIndx.ToString() + ";");
-            cmdStringBuilder.Append(boolToPFText(use20_80) + ";");
-            cmdStringBuilder.Append(Stellen.ToString() + ";");
-            cmdStringBuilder.Append(TestWl + ";");
-            // KorekturFlagValue is the last field and takes no trailing ';', so the command has 25
-            // fields separated by 24 semicolons.
-            cmdStringBuilder.Append(KorekturFlagValue);          
+            try
+            {
+                StringBuilder cmdStringBuilder = new StringBuilder();
+                cmdStringBuilder.Append("WTDTA;");
+                // Testnummer and Methode are concatenated without a separator, matching MethodNumber;
+                // for example 12 and 3 give "123".
+                cmdStringBuilder.Append(Testnummer.ToString() + Methode.ToString() + ";");
+                cmdStringBuilder.Append(Revision.ToString() + ";");
+                // Nullable ints such as ZitierformLocale, Reaktionszeit, OffsetIndx, Filter, UnitIndx
+                // and Stellen print as an empty field when null, which keeps the field count intact.
+                cmdStringBuilder.Append(ZitierformLocale.ToString() + ";");
+                // Zitierform is trimmed before sending; a null Zitierform throws here.
+                string zitierformTrim = Zitierform.Trim();
+                cmdStringBuilder.Append(zitierformTrim + ";");
+                cmdStringBuilder.Append(boolToPFText(NeedZero) + ";");
+                cmdStringBuilder.Append(Reaktionszeit.ToString() + ";");
+                cmdStringBuilder.Append(OffsetIndx.ToString() + ";");
+                cmdStringBuilder.Append(boolToPFText(noOneTimeZero) + ";");
+                cmdStringBuilder.Append(Filter.ToString() + ";");
+                // The coefficient and range values are read with .Value, so a null in minVal, maxVal,
+                // E0, X4..X0 or Xln throws InvalidOperationException here instead of producing an
+                // empty field.
+                cmdStringBuilder.Append(minVal.Value.ToString() + ";");
+                cmdStringBuilder.Append(maxVal.Value.ToString() + ";");
+                cmdStringBuilder.Append(E0.Value.ToString() + ";");
+                cmdStringBuilder.Append(X4.Value.ToString() + ";");
+                cmdStringBuilder.Append(X3.Value.ToString() + ";");
+                cmdStringBuilder.Append(X2.Value.ToString() + ";");
+                cmdStringBuilder.Append(X1.Value.ToString() + ";");
+                cmdStringBuilder.Append(X0.Value.ToString() + ";");
+                cmdStringBuilder.Append(Xln.Value.ToString() + ";");
+                cmdStringBuilder.Append(UnitIndx.ToString() + ";");
+                cmdStringBuilder.Append(boolToPFText(use20_80) + ";");
+                cmdStringBuilder.Append(Stellen.ToString() + ";");
+                cmdStringBuilder.Append(TestWl + ";");
+                // KorekturFlagValue is the last field and takes no trailing ';', so the command has 25
+                // fields separated by 24 semicolons.
+                cmdStringBuilder.Append(KorekturFlagValue);          
 
-            System.Threading.Thread.CurrentThread.CurrentCulture = tmpCI;
-            return cmdStringBuilder.ToString();
+                return cmdStringBuilder.ToString();
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = tmpCI;
+            }
         }
 
         /// <summary>
