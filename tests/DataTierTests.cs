@@ -154,6 +154,13 @@ public class DataTierTests : IDisposable
         Assert.Contains("SATU;31", m_tier.GetUpdateData("anna", 7, 2).Commands);
 
         Assert.Equal(string.Concat(m_tier.Teste.SelectMany(t => t.GetUpdateCommands()).Select(c => c + Environment.NewLine)), m_tier.GetMethodFile());
+
+        var unnamed = new PF12Plus_Test { Number = 40, Target = -1 };
+        Change(unnamed, new DateTime(2026, 3, 2));
+        m_tier.SaveTestdata(unnamed);
+        CDataTier reloaded = Reload();
+        Assert.Equal(expected, reloaded.GetUpdateData("anna", 7, 1).Commands);
+        Assert.Equal(m_tier.GetMethodFile(), reloaded.GetMethodFile());
     }
 
     [Fact]

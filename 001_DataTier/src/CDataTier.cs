@@ -502,6 +502,7 @@ namespace DataTier
                     {
                         cmd.Connection.Open();
                         cmd.ExecuteNonQuery();
+                        tst.AuditUser = AuditUser;
                     }
                     catch (Exception e)
                     {
@@ -511,7 +512,6 @@ namespace DataTier
                     finally
                     {
                         conn.Close();
-                        tst.AuditUser = AuditUser;
                     }
 
                     tst.IsValid = true;
@@ -747,7 +747,8 @@ namespace DataTier
             StringBuilder sb = new StringBuilder();
             foreach (var tst in m_Teste)
             {
-                foreach(var cmd in tst.GetUpdateCommands())               
+                // A test without names has no commands.
+                foreach(var cmd in tst.GetUpdateCommands() ?? Enumerable.Empty<string>())               
                     sb.AppendLine(cmd);                
             }
             return sb.ToString();
@@ -792,7 +793,7 @@ namespace DataTier
                 if (tst.Target <= selDevice_Major)
                 {
                     gesetzt = false;
-                    foreach (var cmd in tst.GetUpdateCommands())
+                    foreach (var cmd in tst.GetUpdateCommands() ?? Enumerable.Empty<string>())
                     {
                         updateData.Commands.Add(cmd);
                         gesetzt = true;
@@ -804,7 +805,8 @@ namespace DataTier
                 }
             }
             // letztes Trennzeichen entfernen
-            Message.Message_Text = Message.Message_Text.Substring(0,Message.Message_Text.Length-"; ".Length);
+            if (Message.Message_Text.EndsWith("; "))
+                Message.Message_Text = Message.Message_Text.Substring(0,Message.Message_Text.Length-"; ".Length);
 
             updateData.Commands.Add("RUM");
             return updateData;
@@ -823,19 +825,21 @@ namespace DataTier
         /// </summary>
         public void ImportTestNamesFromFile(String path)
         {
-            StreamReader sr = new StreamReader(path, Encoding.Default);
-            while (!sr.EndOfStream)
+            using (StreamReader sr = new StreamReader(path, Encoding.Default))
             {
-                string[] items = sr.ReadLine().Split(new char[] { ';' });
-                if (items.Length == 4)
+                while (!sr.EndOfStream)
                 {
-                    Int32 TestNo = Int32.Parse(items[1]);
-                    Int32 localeNo = Int32.Parse(items[2]);
-                    string testName = items[3];
-                    // Index -1 forces an insert. Test and language carry only their numbers, which
-                    // is all the insert uses.
-                    PF12Plus_testName nme = new PF12Plus_testName(-1,new PF12Plus_Test() {Number=TestNo },testName, new PF12Plus_Language() {LocaleNo=localeNo });
-                    AddUpdatePF12PlusTestName(nme);
+                    string[] items = sr.ReadLine().Split(new char[] { ';' });
+                    if (items.Length == 4)
+                    {
+                        Int32 TestNo = Int32.Parse(items[1]);
+                        Int32 localeNo = Int32.Parse(items[2]);
+                        string testName = items[3];
+                        // Index -1 forces an insert. Test and language carry only their numbers,
+                        // which is all the insert uses.
+                        PF12Plus_testName nme = new PF12Plus_testName(-1,new PF12Plus_Test() {Number=TestNo },testName, new PF12Plus_Language() {LocaleNo=localeNo });
+                        AddUpdatePF12PlusTestName(nme);
+                    }
                 }
             }
         }
