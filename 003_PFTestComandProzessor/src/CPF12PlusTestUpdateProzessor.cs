@@ -77,10 +77,13 @@ namespace PFTestComandProzessor
         }
       }
 
+    /// <summary>
+    /// Raised on the port's event thread, where a throw would end the process, so the device
+    /// shows the error instead.
+    /// </summary>
     private void m_comPort_ErrorReceived(object sender, SerialErrorReceivedEventArgs e)
       {
-      Exception ex = new Exception("COM-Error, restart Application!");
-      throw ex;
+      m_aktDevice.Message = "COM-Error, restart Application!";
       }
 
     /// <summary>

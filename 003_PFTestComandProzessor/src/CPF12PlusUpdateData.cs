@@ -60,11 +60,13 @@ namespace PFTestComandProzessor
         public static void SaveXml(CPF12PlusUpdateData data, string Path)
         {
             // The false argument overwrites an existing file instead of appending.
-            StreamWriter writer = new StreamWriter(Path, false, System.Text.Encoding.UTF8);
-            XmlSerializer serializer = new XmlSerializer(typeof(CPF12PlusUpdateData));
-            serializer.Serialize(writer, data);
-            writer.Flush();
-            writer.Close();
+            using (StreamWriter writer = new StreamWriter(Path, false, System.Text.Encoding.UTF8))
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(CPF12PlusUpdateData));
+                serializer.Serialize(writer, data);
+                writer.Flush();
+                writer.Close();
+            }
         }
 
         /// <summary>
@@ -85,12 +87,14 @@ namespace PFTestComandProzessor
         {
             // FileMode.Create truncates an existing file so no old bytes remain after the new
             // data.
-            FileStream ostream = new FileStream(Path, FileMode.Create, FileAccess.Write);
-            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-            formatter.Serialize(ostream, data);
+            using (FileStream ostream = new FileStream(Path, FileMode.Create, FileAccess.Write))
+            {
+                System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Serialize(ostream, data);
 
-            ostream.Flush();
-            ostream.Close();
+                ostream.Flush();
+                ostream.Close();
+            }
         }
 
         public static byte[] SaveBin(CPF12PlusUpdateData data)
