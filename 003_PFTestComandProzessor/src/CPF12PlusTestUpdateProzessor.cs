@@ -175,7 +175,7 @@ namespace PFTestComandProzessor
       LogCom(PFComDirection.Received, InText);
 
       // Split always returns at least one element, so antwort[0] exists even for an empty reply.
-      string[] antwort = InText.Split(';').ToArray();
+      string[] antwort = InText.Split(';');
       // A reply counts as an acknowledgement only if its first field is one of the kurzl tokens.
       // Any other reply leaves m_LastCommand set, so SendNextCommand writes the same command
       // again.
@@ -241,7 +241,7 @@ namespace PFTestComandProzessor
           // Send Data
           // Logged before the write: the reply may be handled on the port's event thread at once.
           LogCom(PFComDirection.Send, m_LastCommand);
-          m_comPort.Write("\x0002" + m_LastCommand + "\x0003");
+          m_comPort.Write(c_STX + m_LastCommand + c_ETX);
           m_aktDevice.MessageSend = m_LastCommand;
           m_aktDevice.MessageRec = "";
           }
