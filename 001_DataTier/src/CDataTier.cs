@@ -335,8 +335,7 @@ namespace DataTier
                                 methode.UnitIndx = 0;
                             PF12Plus_Unit comp = new PF12Plus_Unit();
                             comp.indx = (Int32)methode.UnitIndx;
-                            Int32 index = 0;
-                            index = m_Units.IndexOf(comp);
+                            Int32 index = m_Units.IndexOf(comp);
                             // When no unit matches UnitIndx, methode.Unit keeps its default value
                             // and the method is still added.
                             if (index > -1)
@@ -854,8 +853,7 @@ namespace DataTier
         /// </summary>
         public Int32 GetAuditedTestCount()
         {
-            int out1 = Teste.Where(k => (k.AuditUser != null) && (k.AuditUser.Trim() != "")).Count();
-            return out1;
+            return Teste.Where(k => (k.AuditUser != null) && (k.AuditUser.Trim() != "")).Count();
         }
 
         public Boolean IsReleasePossible()
